@@ -50,11 +50,9 @@ public static class Vast
     }
 
     /// <summary>Log pixel that cannot fail the request (LIVE-10 §3).</summary>
-    public static void Ping(IEnumerable<string> urls, string? code = null)
-    {
-        foreach (var u in urls ?? Array.Empty<string>())
-            _ = Task.Run(async () => { try { using var r = await Site.Plain.GetAsync(Macro(u, code)); } catch { } });
-    }
+    public static Task Ping(IEnumerable<string> urls, string? code = null) =>
+        Task.WhenAll((urls ?? Array.Empty<string>()).Select(u =>
+            Task.Run(async () => { try { using var r = await Site.Plain.GetAsync(Macro(u, code)); } catch { } })));
 
     static async Task<VastAd?> Load(string tag, bool preferShort)
     {

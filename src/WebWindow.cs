@@ -62,8 +62,8 @@ public sealed class WebWindow : Window
             jar.AddOrUpdateCookie(native);
         }
         // Set after the copied cookies, so these values replace any with the same name.
-        jar.AddOrUpdateCookie(jar.CreateCookie("ss_consent", "essential", "midetro.example", "/"));
-        jar.AddOrUpdateCookie(jar.CreateCookie("ss_app", "1", "midetro.example", "/"));
+        jar.AddOrUpdateCookie(jar.CreateCookie("ss_consent", "essential", new Uri(Site.Base).Host, "/"));
+        jar.AddOrUpdateCookie(jar.CreateCookie("ss_app", "1", new Uri(Site.Base).Host, "/"));
 
         // Pop-ups go to the system browser instead of a new WebView window.
         core.NewWindowRequested += (_, e) => { e.Handled = true; Ui.OpenBrowser(e.Uri); };
@@ -81,7 +81,7 @@ public sealed class WebWindow : Window
             }
         };
 
-        core.Navigate("https://midetro.example" + _path);
+        core.Navigate(Site.Base + _path);
     }
 
     private async Task TakeCookies()
@@ -92,7 +92,7 @@ public sealed class WebWindow : Window
         try
         {
             // Only cookies sent to the site's origin are copied back.
-            foreach (var cookie in await core.CookieManager.GetCookiesAsync("https://midetro.example"))
+            foreach (var cookie in await core.CookieManager.GetCookiesAsync(Site.Base))
                 Site.SetCookie(new Site.StoredCookie(cookie.Name, cookie.Value, cookie.Domain, cookie.Path,
                     cookie.IsSecure, cookie.IsHttpOnly, cookie.Expires));
             Site.Save();

@@ -57,7 +57,7 @@ public static class KeyProxy
             int i = target.IndexOf("?u=", StringComparison.Ordinal);
             string url = i < 0 ? "" : Uri.UnescapeDataString(target[(i + 3)..]);
             // Only URLs under the site are relayed; anything else gets an empty 403.
-            if (!url.StartsWith("https://midetro.live/", StringComparison.Ordinal))
+            if (!url.StartsWith(Site.Base + "/", StringComparison.Ordinal))
             {
                 await Reply(stream, 403, Array.Empty<byte>(), "text/plain");
                 return;

@@ -334,7 +334,7 @@ public sealed class LivePage : UserControl, IDisposable, IFullscreen
                      .Select(u => new Quality(Label(u), u)).ToList();
         if (list.Count > 1)
             list.Insert(0, new Quality("Auto",
-                KeyProxy.Wrap("https://midetro.example/sys/hls_master.php?n=" +
+                KeyProxy.Wrap(Site.Abs("/sys/hls_master.php?n=") +
                               Uri.EscapeDataString(JsonExt.S(_st!["stream"], "nonce")))));
         _video?.SetQualities(list);
     }

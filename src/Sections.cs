@@ -178,7 +178,7 @@ public sealed class TicketsPage : UserControl {
 
     private static async Task AddPhoto(WrapPanel into, string id) {
         try {
-            (int code, byte[] bytes, _) = await Site.Raw("https://portal.example/ticket_file.php?id=" + id);
+            (int code, byte[] bytes, _) = await Site.Raw(Site.Abs("/ticket_file.php?id=" + id));
             // Any non-200 status is turned into an exception so that it lands in the catch and
             // shows the placeholder text instead of an image.
             if (code != 200) {

@@ -238,7 +238,7 @@ namespace MideTro
     // installer, then applies the update silently.
     public static class Updater
     {
-        const string Feed = "https://updates.example/app/win/latest.json";
+        static readonly string Feed = Environment.GetEnvironmentVariable("MIDETRO_UPDATES") ?? "https://updates.example/app/win/latest.json";
         const string PublicKey = "<RSAKeyValue><Modulus>o/BLABmV/FytrkOo+4Kv4NYTD2qGDSMBDAVqbhopjGOApIeSpVJWIU0a8F4Ly9ESiwCh4rljb43ClEDr7OlYgBGK9gCX/WRHCGSVKF0yNo7Qs460dwA1e7oSeKubFIRp3ZbuKGJRFbKr3Fw9o8650796k2U/hHOXHWhwTB+137Y8GVKodQ2rG8AOyHAsSU0FLMI5rNeWPeszio4ZqoaxlwxQPah9JNA7PgqYDAZre8sODrThmHq+48dJMvIBnzhBCSHK7lHaWOf3HEjvu4uKFMKzI6rHp5tsTRqTlE/Vz6h9xb3hatxgtH5SNWUngkR0tWoenm/F4iysv9KWYzek+bMemjbIh3xFlHZ7R5/kd198H2OiAdgeDOBj7J2wKMazBZHTWhxDCMW3WJLWEC5LhkRa+k/D8cZN+W6rQNbNlyMcXgegbrNo/4Ndgdzq1bJ0dgLwbX950USjoA63TUZuUTir8LZfgfufOrqP+DI9m7ZV5meRsg9oQn1KjCEvBqA9</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
         static readonly string Folder = Path.Combine(Site.DataDir, "maj");
         static readonly string InstalledApp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "MideTro.live", "MideTro.live.exe");

@@ -10,10 +10,15 @@ public sealed class SocialTests
     {
         await SiteFixture.SignIn("Lucas");
         await Social.Post("/sys/friends.php", ("a", "add"), ("to", "Sofia"));
-        // A new session: the cached token is stale, refused once, then fetched again.
+        string kept = await Social.Csrf();
+        // A new session: the kept token is stale, refused once, then fetched again.
         await SiteFixture.SignIn("Maya");
+        string fresh = (await Site.Api("/sys/friends.php")).S("csrf");
+        Assert.NotEqual(fresh, kept);
+        Assert.Equal(kept, await Social.Csrf());
         Assert.True((await Site.Api("/sys/dm.php?a=who&p=sofia")).B("can"));
         var sent = await Social.Post("/sys/dm.php", ("a", "send"), ("to", "Sofia"), ("body", "Coucou"), ("kind", "text"));
+        Assert.Equal(fresh, await Social.Csrf());
         string conv = sent.S("conv");
         var thread = (await Site.Api($"/sys/dm.php?a=thread&c={conv}&since=0")).Items("msgs");
         Assert.Equal(("Coucou", true), (thread[0].S("body"), thread[0].B("mine")));

@@ -19,7 +19,6 @@ public sealed class Account
     public bool ReplayClaimed;
     public readonly List<Recording> Recordings = new();
     public readonly HashSet<string> NotifsSeen = new();
-    public readonly List<string> DrawCodes = new();
 
     /// <summary>Daily counters start again each day.</summary>
     public Account Today()

@@ -516,7 +516,7 @@ public sealed class ChatView : UserControl, IDisposable {
         var link = System.Text.RegularExpressions.Regex.Match(text, @"https?://[^\s<>""']+|(?<![\w.])midetro\.live/\S+|(?<=\s)/[a-z]+/[a-z_]+\.php");
         if (link.Success) {
             string target = link.Value.StartsWith("http") ? link.Value
-                : link.Value.StartsWith('/') ? "https://midetro.live" + link.Value : "https://" + link.Value;
+                : link.Value.StartsWith('/') ? Site.Abs(link.Value) : "https://" + link.Value;
             card.Cursor = Cursors.Hand;
             // Trailing punctuation from the sentence is cut from the link before it opens.
             card.MouseLeftButtonUp += (_, _) => Ui.OpenBrowser(target.TrimEnd('.', ',', ')', '!', '?'));

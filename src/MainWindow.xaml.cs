@@ -212,7 +212,7 @@ public sealed class MainWindow : Window
             Margin = new Thickness(0, 16, 0, 0)
         };
         row.Children.Add(Ui.Btn("👑 Voir les abonnements", OpenVip, "BtnGold", new Thickness(4)));
-        row.Children.Add(Ui.Btn("🌐 Regarder sur le site, avec pub", () => Ui.OpenBrowser("https://midetro.example"),
+        row.Children.Add(Ui.Btn("🌐 Regarder sur le site, avec pub", () => Ui.OpenBrowser(Site.Base),
             "BtnGhost", new Thickness(4)));
         Show(Center(
             Ui.Text("⏱️", 48),

@@ -163,7 +163,7 @@ public sealed class ReplayPlayerPage : UserControl, IDisposable, IFullscreen
     {
         _video = new PlayerView(false, false, "https://midetro.example/replays.php");
         _video.Video.Tick += Progress;
-        _video.Video.Ended += () => Resume.Set(_vid, 0);
+        _video.Video.Ended += () => Resume.Set(_vid, _pos = 0);
         _video.Video.Failed += () => Fail("x");
         _video.SetDuration(_dur);
         _stage.Content = _video;

@@ -101,11 +101,10 @@ public static class Site
     public static IEnumerable<StoredCookie> Cookies() =>
         Jar.GetAllCookies().Select(c => new StoredCookie(c.Name, c.Value, c.Domain, c.Path, c.Secure, c.HttpOnly, c.Expires));
 
-    /// <summary>WebView2 gives a session cookie an expiry before the Unix epoch: it stays a session cookie.</summary>
     public static void SetCookie(StoredCookie c) =>
         Jar.Add(new Cookie(c.Name, c.Value, c.Path, c.Domain)
         {
-            Secure = c.Secure, HttpOnly = c.HttpOnly, Expires = c.Expires > DateTime.UnixEpoch ? c.Expires : DateTime.MinValue,
+            Secure = c.Secure, HttpOnly = c.HttpOnly, Expires = c.Expires,
         });
 
     public static void ClearCookies()

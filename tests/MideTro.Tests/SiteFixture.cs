@@ -37,8 +37,8 @@ public sealed class SiteFixture : IAsyncLifetime
         }));
         Assert.Equal(HttpStatusCode.Redirect, answer.StatusCode);
         var sid = answer.Headers.GetValues("Set-Cookie").Single().Split(';')[0].Split('=', 2);
-        // A session cookie, as WebView2 gives it: expiring one second before the Unix epoch.
-        var cookie = new Site.StoredCookie(sid[0], sid[1], new Uri(Address).Host, "/", false, true, DateTime.UnixEpoch.AddSeconds(-1));
+        // A session cookie, as WebView2 gives it: no expiry (DateTime.MinValue).
+        var cookie = new Site.StoredCookie(sid[0], sid[1], new Uri(Address).Host, "/", false, true, DateTime.MinValue);
         Site.ClearCookies();
         Site.SetCookie(cookie);
         return cookie;

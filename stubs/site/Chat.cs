@@ -131,7 +131,7 @@ public static class Chat
                             ["messages"] = new JsonArray(inRoom.Where(m => m.Id > since && !m.Deleted).TakeLast(150).Select(m => (JsonNode)View(m, pseudo)).ToArray()),
                             ["deleted_ids"] = new JsonArray(inRoom.Where(m => m.Deleted).Select(m => (JsonNode)m.Id).ToArray()),
                             ["react_updates"] = updates,
-                            ["online"] = Sockets.Values.Count(s => s.Room == room) + 1,
+                            ["online"] = Sockets.Values.Count(s => s.Room == room),
                             ["game"] = Game(), ["cpoll"] = Poll(room, pseudo),
                         });
                     case "send":

@@ -145,7 +145,10 @@ public static class Library
                     duration = item.Duration;
                 }
                 (Opened.TryGetValue(me.Pseudo, out var set) ? set : Opened[me.Pseudo] = new()).Add(v);
-                return Results.Json(new { src = "/sys/vod_pl.php?v=" + Uri.EscapeDataString(v), duration, tier = "sd", remaining = Store.ReplaysPerDay - me.ReplaysUsed });
+                string src = "/sys/vod_pl.php?v=" + Uri.EscapeDataString(v);
+                // The free replays left are told for a replay only, not for a recording.
+                return v.StartsWith("rec-") ? Results.Json(new { src, duration, tier = "sd" })
+                    : Results.Json(new { src, duration, tier = "sd", remaining = Store.ReplaysPerDay - me.ReplaysUsed });
             }
         });
 

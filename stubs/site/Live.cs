@@ -1,5 +1,5 @@
 // Part of the site's stand-in (see Program.cs): the direct, its streams and free quota, and the
-// VAST ads with their pixels. The picture is a blank placeholder clip.
+// VAST ads with their pixels. The pictures are blank placeholder clips.
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -74,7 +74,8 @@ public static class Live
             return Results.Text(m.ToString(), "application/vnd.apple.mpegurl");
         });
         app.MapGet("/media/clip.ts", () => Results.File(Path.Combine(MediaDir, "clip.ts"), "video/mp2t"));
-        app.MapGet("/media/clip.mp4", () => Results.File(Path.Combine(MediaDir, "clip.mp4"), "video/mp4"));
+        // Each ad's clip lasts as long as its VAST Duration.
+        app.MapGet("/media/ad{seconds:int}.mp4", (int seconds) => Results.File(Path.Combine(MediaDir, $"ad{seconds}.mp4"), "video/mp4"));
 
         app.MapPost("/sys/live_free_tick.php", async (HttpContext c) =>
         {
@@ -186,7 +187,7 @@ public static class Live
         $"<Creatives><Creative><Linear{(skip == "" ? "" : $" skipoffset=\"{skip}\"")}><Duration>00:00:{seconds:00}</Duration>{Events(root, id)}" +
         $"<VideoClicks><ClickThrough><![CDATA[{root}/abonnement/?src=ad]]></ClickThrough><ClickTracking>{Px(root, id, "click")}</ClickTracking></VideoClicks>" +
         $"<MediaFiles><MediaFile type=\"video/mp4\" apiFramework=\"VPAID\" width=\"1280\" height=\"720\"><![CDATA[{root}/media/vpaid.js]]></MediaFile>" +
-        string.Concat(new[] { 640, 1200, 1920 }.Select(w => $"<MediaFile delivery=\"progressive\" type=\"video/mp4\" width=\"{w}\"><![CDATA[{root}/media/clip.mp4?w={w}]]></MediaFile>")) +
+        string.Concat(new[] { 640, 1200, 1920 }.Select(w => $"<MediaFile delivery=\"progressive\" type=\"video/mp4\" width=\"{w}\"><![CDATA[{root}/media/ad{seconds}.mp4?w={w}]]></MediaFile>")) +
         "</MediaFiles></Linear></Creative></Creatives></InLine></Ad>";
 
     static string? Vast(string root, string tag)

@@ -1,5 +1,5 @@
 // Part of the site's stand-in (see Program.cs): sign-in, the account and its web pages, the
-// app's free preview and the update feed.
+// chat's rules, the app's free preview and the update feed.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -96,6 +96,9 @@ public static class Pages
         app.MapGet("/abonnement/", () => Html("Les offres",
             string.Concat(Offers.Select(o => $"<h2>{WebUtility.HtmlEncode(o.Name)}</h2><p>{o.Price}</p>")) +
             "<p>L'achat n'est pas possible ici : aucun paiement n'est pris, le compte reste gratuit.</p>"));
+
+        // The chat's rules, linked from its welcome message.
+        app.MapGet("/regles/chat.php", () => Html("Règlement du chat", "<p>Reste courtois : pas d'insulte, pas de spam, pas de lien douteux.</p>"));
 
         app.MapGet("/app/win/latest.json", () =>
         {

@@ -1,7 +1,9 @@
 // Stand-in for the site's server, which can't be had here: a plain, in-memory ASP.NET Core app
-// on this machine that answers what the app reads (../shared/SITE-API.md). Sign-in accepts any
-// nickname and password; nothing can be bought (every account is free); the update feed is signed
-// with a key of its own, so the app always refuses it. Nothing is kept once it stops.
+// on this machine that answers the calls the app makes: sign-in, the account and its pages, the
+// free preview, the direct with its streams, chat and VAST ads, replays, recordings, messages,
+// friends, notifications, tickets and the update feed. Sign-in accepts any nickname and password;
+// nothing can be bought (every account is free); the update feed is signed with a key of its own,
+// so the app always refuses it. Nothing is kept once it stops.
 namespace StandInSite;
 
 public static class StandIn

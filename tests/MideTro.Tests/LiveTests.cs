@@ -84,7 +84,7 @@ public sealed class LiveTests
         Assert.NotNull(ad);
         // The first tag's chain dies after its wrapper: that wrapper's Error URL gets the code 301.
         Assert.True(await Pixel("dead:error:301") > 0);
-        Assert.EndsWith("clip.mp4?w=1200", ad.MediaUrl);
+        Assert.EndsWith("ad20.mp4?w=1200", ad.MediaUrl);
         Assert.Equal((20.0, 5.0), (ad.Duration, ad.SkipOffset!.Value));
         Assert.Equal(2, ad.Impressions.Count);
         Assert.Equal(2, ad.Tracking["start"].Count);

@@ -15,6 +15,7 @@ public sealed class WebWindow : Window
     private readonly WebView2 _web = new();
     private readonly string _path;
     private readonly bool _closeOnAccount;
+    private bool _taken;
 
     public WebWindow(string path, string title, bool closeOnAccount)
     {
@@ -27,8 +28,16 @@ public sealed class WebWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Content = _web;
         Loaded += async (_, _) => await Start();
-        // Cookies are also copied back when the window is closed by hand.
-        Closing += async (_, _) => await TakeCookies();
+        // Cookies are also copied back when the window is closed by hand: the first close waits
+        // for them, then closes again.
+        Closing += async (_, e) =>
+        {
+            if (_taken) return;
+            _taken = true;
+            e.Cancel = true;
+            await TakeCookies();
+            _ = Dispatcher.BeginInvoke(new Action(Close));
+        };
     }
 
     private async Task Start()

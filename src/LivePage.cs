@@ -65,7 +65,7 @@ public sealed class LivePage : UserControl, IDisposable, IFullscreen
 
     async Task Load()
     {
-        StopVideo();
+        StopVideo(); DisposeAd();
         try
         {
             var qs = new List<string>();

@@ -322,6 +322,9 @@ public sealed class ChatView : UserControl, IDisposable {
     }
 
     async Task Boot() {
+        // Taken now: a switch during the awaits below cancels this token, so this boot starts no
+        // socket loop.
+        var stop = _cts.Token;
         try {
             var d = await Call(new { action = "boot", channel = _channel });
             // The previous user data is kept when boot returns none.
@@ -341,7 +344,7 @@ public sealed class ChatView : UserControl, IDisposable {
         // Runs even when boot failed, so history still loads. The socket starts only after this
         // first fetch has set _since.
         await Poll();
-        _ = Socket(_cts.Token);
+        _ = Socket(stop);
     }
 
     void BuildTabs() {
@@ -406,7 +409,7 @@ public sealed class ChatView : UserControl, IDisposable {
                 // Without a token or URL the loop ends for good, and the 8 second polling carries
                 // the chat alone.
                 if (JsonExt.S(t, "token") == "" || JsonExt.S(t, "url") == "") break;
-                var ws = new ClientWebSocket();
+                using var ws = new ClientWebSocket();
                 ws.Options.SetRequestHeader("Origin", "https://midetro.live");
                 ws.Options.SetRequestHeader("User-Agent", Site.UserAgent);
                 _ws = ws;
@@ -454,6 +457,7 @@ public sealed class ChatView : UserControl, IDisposable {
 
     void Remove(long id) {
         if (!_rows.Remove(id, out var row)) return;
+        _reactRows.Remove(id);
         _list.Children.Remove(row);
     }
 
@@ -592,7 +596,7 @@ public sealed class ChatView : UserControl, IDisposable {
         while (_list.Children.Count > 150) {
             var first = (FrameworkElement)_list.Children[0];
             _list.Children.RemoveAt(0);
-            foreach (var k in _rows.Where(k => k.Value == first).Select(k => k.Key).ToList()) _rows.Remove(k);
+            foreach (var k in _rows.Where(k => k.Value == first).Select(k => k.Key).ToList()) { _rows.Remove(k); _reactRows.Remove(k); }
         }
         if (atBottom) _ = Dispatcher.BeginInvoke(_scroll.ScrollToEnd, DispatcherPriority.Background);
     }
@@ -632,9 +636,9 @@ public sealed class ChatView : UserControl, IDisposable {
 
     async Task Send() {
         string text = _input.Text.Trim();
-        if (text == "") return;
-        // The box is disabled while sending so Enter cannot send the same text twice. On failure
-        // the text and reply target are kept for a retry.
+        if (text == "" || !_input.IsEnabled) return;
+        // The box is disabled while sending so neither Enter nor the send button can send the same
+        // text twice. On failure the text and reply target are kept for a retry.
         _input.IsEnabled = false;
         try {
             await Call(new { action = "send", channel = _channel, message = text, reply_to = _replyTo });

@@ -529,6 +529,7 @@ public sealed class PlayerView : ContentControl, IDisposable
         if (Active == this) Active = null;
         _idle.Stop();
         _click.Stop();
+        _settingsTimer.Stop();
         _mini?.Close();
         var window = Window.GetWindow(Video.Overlay);
         // This matches the subscription made on Loaded, found through the same overlay.

@@ -93,9 +93,11 @@ public sealed class ReplaysPage : UserControl
     {
         // 0 returns "", which the meta join then drops.
         if (s == 0) return "";
-        int h = s / 3600;
-        // Example: 5430 s gives h = 1 and 1830 s, which is 30.5 min and rounds to 30, so "1 h 30".
-        int m = (int)Math.Round(s % 3600 / 60.0);
+        // Whole minutes are rounded first, so 3590 s gives "1 h 00". Example: 5430 s is 90.5 min,
+        // which rounds to 90, so "1 h 30".
+        int all = (int)Math.Round(s / 60.0);
+        int h = all / 60;
+        int m = all % 60;
         return h > 0 ? $"{h} h {m:00}" : $"{m} min";
     }
 

@@ -86,6 +86,7 @@ public sealed class WebWindow : Window
                 || uri.AbsolutePath is "/" or "/index.php")
             {
                 await TakeCookies();
+                _taken = true;
                 Close();
             }
         };

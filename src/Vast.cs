@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace MideTro;
 
-/// <summary>LIVE-19 - VAST 3/4 walker. GET the tag, scan with regex, follow Wrapper chains to an InLine,
+/// <summary>VAST 3/4 walker. GET the tag, scan with regex, follow Wrapper chains to an InLine,
 /// optionally preferring the shortest creative in a pod.</summary>
 public static class Vast
 {
@@ -19,10 +19,10 @@ public static class Vast
     static string? Pick(string xml, bool preferShort)
     {
         // Keeps only wrappers and ads with a non-VPAID mp4 file. Other ads are never picked.
-        var ips = Regex.Matches(xml, @"<Ad[\s>].*?</Ad>", Ri).Select(m => m.Value)
+        var ads = Regex.Matches(xml, @"<Ad[\s>].*?</Ad>", Ri).Select(m => m.Value)
             .Where(a => Regex.IsMatch(a, @"<Wrapper[\s>]", Ri) || Files(a).Any(IsMp4)).ToList();
-        if (ips.Count == 0) return null;
-        return preferShort ? ips.MinBy(Seconds) : ips[0];
+        if (ads.Count == 0) return null;
+        return preferShort ? ads.MinBy(Seconds) : ads[0];
     }
 
     static string BestMedia(string ad)
@@ -49,7 +49,7 @@ public static class Vast
         return code == null ? u : u.Replace("[ERRORCODE]", code);
     }
 
-    /// <summary>Log pixel that cannot fail the request (LIVE-10 §3).</summary>
+    /// <summary>Log pixel that cannot fail the request.</summary>
     public static Task Ping(IEnumerable<string> urls, string? code = null) =>
         Task.WhenAll((urls ?? Array.Empty<string>()).Select(u =>
             Task.Run(async () => { try { using var r = await Site.Plain.GetAsync(Macro(u, code)); } catch { } })));

@@ -1,7 +1,4 @@
 using System;
-using System.Net.Http.Headers;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
 namespace MideTro;

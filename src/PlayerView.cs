@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using LibVLCSharp.Shared;
 using LibVLCSharp.WPF;
 
 namespace MideTro;

@@ -15,7 +15,7 @@ public sealed class AccountPage : UserControl
         var m = MainWindow.Current;
         var me = m.Me?["user"] as JsonNode;
         var vip = me?["vip"] as JsonNode;
-        var body = new StackPanel { Margin = new Thickness(24), MaxWidth = 640, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        var body = new StackPanel { Margin = new Thickness(24), MaxWidth = 640, HorizontalAlignment = HorizontalAlignment.Left };
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 16) };
         var av = Ui.Avatar(me.S("avatar"), me.S("pseudo"), 72);
         DockPanel.SetDock(av, Dock.Left);
@@ -38,7 +38,7 @@ public sealed class AccountPage : UserControl
         void Row(string label, Action click, string style = "BtnGhost")
         {
             var b = Ui.Btn(label, click, style, new Thickness(0, 0, 0, 6));
-            b.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
+            b.HorizontalContentAlignment = HorizontalAlignment.Left;
             body.Children.Add(b);
         }
         Row("🎟️ Mes abonnements et formules", () => m.Web("/account/subscription.php", "Mon abonnement"));

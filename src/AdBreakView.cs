@@ -52,7 +52,7 @@ public sealed class AdBreakView : ContentControl, IDisposable
         _video.Overlay.Children.Add(new Border
         {
             Child = _badge, Background = Ui.Hex("#99000000"), Padding = new Thickness(10, 5, 10, 5),
-            CornerRadius = new CornerRadius(12), HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+            CornerRadius = new CornerRadius(12), HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(12),
         });
         var row = new DockPanel { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(12), LastChildFill = false };

@@ -12,7 +12,7 @@ namespace MideTro;
 /// <summary>Chat of the site: tabs, replies, reactions, games and VIP poll over the site API.</summary>
 public sealed class ChatView : UserControl, IDisposable {
     readonly StackPanel _list;
-    readonly System.Windows.Controls.ScrollViewer _scroll;
+    readonly ScrollViewer _scroll;
     readonly StackPanel _tabs;
     readonly TextBlock _kicker, _title, _online, _status, _replyLabel;
     readonly Border _replyBar;
@@ -44,7 +44,7 @@ public sealed class ChatView : UserControl, IDisposable {
 
     public ChatView() {
         _list = new StackPanel { Margin = new Thickness(8, 6, 8, 6) };
-        var head = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
+        var head = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         _tabs = head;
         _kicker = Ui.Text("SALON DE CE DIRECT", 10.5, "Cyan", true);
         _title = Ui.Text("Chat", 19, "", true);
@@ -81,7 +81,7 @@ public sealed class ChatView : UserControl, IDisposable {
         rowMsg.Children.Add(send);
         rowMsg.Children.Add(_input);
 
-        var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(12, 6, 12, 0) };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 6, 12, 0) };
         actions.Children.Add(Ui.Btn("❓ La Voix", () =>
         {
             // Text that already starts with /voix is kept; only the caret and focus move.
@@ -172,7 +172,7 @@ public sealed class ChatView : UserControl, IDisposable {
     }
 
     async Task Answer(string letter, Panel buttons) {
-        foreach (var b in buttons.Children.OfType<System.Windows.Controls.Button>()) b.IsEnabled = false;
+        foreach (var b in buttons.Children.OfType<Button>()) b.IsEnabled = false;
         try {
             var x = await Call(new { action = "quiz_answer", channel = _channel, answer = letter });
             _answered = true;
@@ -183,7 +183,7 @@ public sealed class ChatView : UserControl, IDisposable {
             _status.Text = Ui.Err(e);
         } catch (Exception e) {
             _status.Text = Ui.Err(e);
-            foreach (var b in buttons.Children.OfType<System.Windows.Controls.Button>()) b.IsEnabled = true;
+            foreach (var b in buttons.Children.OfType<Button>()) b.IsEnabled = true;
         }
     }
 
@@ -541,7 +541,7 @@ public sealed class ChatView : UserControl, IDisposable {
         var name = Ui.Text(JsonExt.S(m, "pseudo"), 13, "", true);
         name.Foreground = Ui.Hex(Color(m));
         name.TextWrapping = TextWrapping.Wrap;
-        var head = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var head = new StackPanel { Orientation = Orientation.Horizontal };
         head.Children.Add(name);
         var badge = Badge(m);
         if (badge.Length > 0) head.Children.Add(new Border {
@@ -556,7 +556,7 @@ public sealed class ChatView : UserControl, IDisposable {
         body.Children.Add(head);
         string image = ImageOf(text);
         if (image != "" && Uri.TryCreate(image, UriKind.Absolute, out var iu)) {
-            body.Children.Add(new System.Windows.Controls.Image {
+            body.Children.Add(new Image {
                 Source = new System.Windows.Media.Imaging.BitmapImage(iu), MaxWidth = 220, MaxHeight = 150,
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 0)
             });

@@ -29,7 +29,7 @@ public sealed class MainWindow : Window
     private int _mins = 20;
 
     /// <summary>Libellé « X min restantes » de la colonne de gauche, rafraîchi à chaque tick du minuteur.</summary>
-    private System.Windows.Controls.TextBlock? _leftText;
+    private TextBlock? _leftText;
 
     private readonly StackPanel _nav;
     private readonly Border _side;
@@ -46,8 +46,8 @@ public sealed class MainWindow : Window
         Title = "MideTro.live";
         Width = 1320; Height = 840; MinWidth = 900; MinHeight = 560;
         Background = Ui.Res("Bg");
-        Foreground = System.Windows.Media.Brushes.White;
-        FontFamily = new System.Windows.Media.FontFamily("Segoe UI Variable Text, Segoe UI");
+        Foreground = Brushes.White;
+        FontFamily = new FontFamily("Segoe UI Variable Text, Segoe UI");
         Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/icon.png"));
 
         _nav = new StackPanel { Margin = new Thickness(12) };
@@ -64,7 +64,7 @@ public sealed class MainWindow : Window
         dock.Children.Add(_host);
 
         // Fond sombre + deux taches colorées (cyan et rose).
-        var root = new System.Windows.Controls.Grid();
+        var root = new Grid();
         root.Children.Add(Glow("#243CE0FF", 0.05, 0));
         root.Children.Add(Glow("#1FFF39D4", 1, 0.25));
         root.Children.Add(dock);
@@ -104,15 +104,15 @@ public sealed class MainWindow : Window
         new()
         {
             IsHitTestVisible = false,
-            Fill = new System.Windows.Media.RadialGradientBrush
+            Fill = new RadialGradientBrush
             {
-                Center = new System.Windows.Point(x, y),
-                GradientOrigin = new System.Windows.Point(x, y),
+                Center = new Point(x, y),
+                GradientOrigin = new Point(x, y),
                 RadiusX = 0.6, RadiusY = 0.7,
                 GradientStops =
                 {
-                    new System.Windows.Media.GradientStop((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color), 0),
-                    new System.Windows.Media.GradientStop(System.Windows.Media.Colors.Transparent, 1),
+                    new GradientStop((Color)ColorConverter.ConvertFromString(color), 0),
+                    new GradientStop(Colors.Transparent, 1),
                 },
             },
         };
@@ -208,7 +208,7 @@ public sealed class MainWindow : Window
     {
         var row = new WrapPanel
         {
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 16, 0, 0)
         };
         row.Children.Add(Ui.Btn("👑 Voir les abonnements", OpenVip, "BtnGold", new Thickness(4)));
@@ -241,12 +241,12 @@ public sealed class MainWindow : Window
     public static StackPanel Center(params UIElement[] items)
     {
         var s = Ui.Stack(items);
-        s.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-        s.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+        s.HorizontalAlignment = HorizontalAlignment.Center;
+        s.VerticalAlignment = VerticalAlignment.Center;
         s.MaxWidth = 560;
         // Only direct TextBlock children are centred; buttons and panels keep their own alignment.
-        foreach (var t in items.OfType<System.Windows.Controls.TextBlock>())
-            t.TextAlignment = System.Windows.TextAlignment.Center;
+        foreach (var t in items.OfType<TextBlock>())
+            t.TextAlignment = TextAlignment.Center;
         return s;
     }
 
@@ -265,7 +265,7 @@ public sealed class MainWindow : Window
         DockPanel.SetDock(logo, Dock.Left);
         mark.Children.Add(logo);
         var name = Ui.Text("MideTro.live", 16, bold: true);
-        name.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+        name.VerticalAlignment = VerticalAlignment.Center;
         mark.Children.Add(name);
         _nav.Children.Add(mark);
         if (Updater.Ready != null)

@@ -19,8 +19,8 @@ public sealed class TicketsPage : UserControl {
     public TicketsPage() {
         Grid grid = new();
         // The left column keeps a fixed width of 340; the detail column takes the rest.
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(340) });
-        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(340) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition());
         DockPanel left = new() { Background = Ui.Res("Bg2") };
         Button newBtn = Ui.Btn("＋ Nouveau ticket", ShowNew, "Btn", new Thickness(10, 10, 10, 0));
         DockPanel.SetDock(newBtn, Dock.Top);
@@ -113,7 +113,7 @@ public sealed class TicketsPage : UserControl {
                     error.Text = Ui.Err(e);
                 }
             });
-            send.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            send.HorizontalAlignment = HorizontalAlignment.Left;
             panel.Children.Add(input);
             panel.Children.Add(picker);
             panel.Children.Add(error);
@@ -126,7 +126,7 @@ public sealed class TicketsPage : UserControl {
 
     private void ShowNew() {
         ComboBox cats = new() { Margin = new Thickness(0, 0, 0, 10), MinWidth = 260,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+            HorizontalAlignment = HorizontalAlignment.Left };
         foreach (JsonNode c in _data.Items("cats")) {
             cats.Items.Add(new ComboBoxItem { Content = c.S("emoji") + " " + c.S("label"), Tag = c.S("key") });
         }
@@ -159,7 +159,7 @@ public sealed class TicketsPage : UserControl {
                 error.Text = Ui.Err(e);
             }
         });
-        send.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        send.HorizontalAlignment = HorizontalAlignment.Left;
         Border panel = new() { Padding = new Thickness(18) };
         panel.Child = Ui.Stack(
             Ui.Text("Nouveau ticket", 20, bold: true, margin: new Thickness(0, 0, 0, 10)),
@@ -189,13 +189,13 @@ public sealed class TicketsPage : UserControl {
             bmp.StreamSource = new MemoryStream(bytes);
             bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
             bmp.EndInit();
-            System.Windows.Controls.Image img = new() { Source = bmp, Width = 110, Height = 110,
+            Image img = new() { Source = bmp, Width = 110, Height = 110,
                 Stretch = System.Windows.Media.Stretch.UniformToFill, Margin = new Thickness(0, 0, 8, 8),
-                Cursor = System.Windows.Input.Cursors.Hand };
+                Cursor = Cursors.Hand };
             img.MouseLeftButtonUp += (_, _) => {
                 Window win = new() { Title = "Photo du ticket", Width = 900, Height = 680,
                     Background = Ui.Res("Bg"), Owner = MainWindow.Current };
-                win.Content = new System.Windows.Controls.Image { Source = bmp, Stretch = System.Windows.Media.Stretch.Uniform };
+                win.Content = new Image { Source = bmp, Stretch = System.Windows.Media.Stretch.Uniform };
                 win.Show();
             };
             into.Children.Add(img);
@@ -238,7 +238,7 @@ public sealed class PhotoPicker : StackPanel {
             Files.AddRange(picked);
             _names.Text = string.Join(" · ", Files.Select(Path.GetFileName));
         }, "BtnGhost");
-        pick.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        pick.HorizontalAlignment = HorizontalAlignment.Left;
         Children.Add(pick);
         Children.Add(_names);
     }

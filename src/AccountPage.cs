@@ -13,8 +13,8 @@ public sealed class AccountPage : UserControl
     public AccountPage()
     {
         var m = MainWindow.Current;
-        var me = m.Me?["user"] as JsonNode;
-        var vip = me?["vip"] as JsonNode;
+        var me = m.Me?["user"];
+        var vip = me?["vip"];
         var body = new StackPanel { Margin = new Thickness(24), MaxWidth = 640, HorizontalAlignment = HorizontalAlignment.Left };
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 16) };
         var av = Ui.Avatar(me.S("avatar"), me.S("pseudo"), 72);

@@ -44,8 +44,7 @@ public sealed class ChatView : UserControl, IDisposable {
 
     public ChatView() {
         _list = new StackPanel { Margin = new Thickness(8, 6, 8, 6) };
-        var head = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
-        _tabs = head;
+        _tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         _kicker = Ui.Text("SALON DE CE DIRECT", 10.5, "Cyan", true);
         _title = Ui.Text("Chat", 19, "", true);
         _online = Ui.Text("", 12, "Soft", false);
@@ -65,7 +64,7 @@ public sealed class ChatView : UserControl, IDisposable {
         titleRow.Children.Add(_title);
 
         var header = new Border { Padding = new Thickness(14, 12, 14, 10), BorderBrush = Ui.Res("Line"), BorderThickness = new Thickness(0, 0, 0, 1),
-            Child = Ui.Stack(_kicker, titleRow, head) };
+            Child = Ui.Stack(_kicker, titleRow, _tabs) };
 
         _scroll = Ui.Scroll(_list);
         _replyBar.Child = _replyLabel;
@@ -248,9 +247,8 @@ public sealed class ChatView : UserControl, IDisposable {
         var menu = new ContextMenu();
         var panel = new WrapPanel { MaxWidth = 280 };
         foreach (var emoji in _emojis) {
-            var item = emoji;
             panel.Children.Add(Ui.Btn(emoji, () => {
-                _input.Text += item; _input.CaretIndex = _input.Text.Length; menu.IsOpen = false; _input.Focus();
+                _input.Text += emoji; _input.CaretIndex = _input.Text.Length; menu.IsOpen = false; _input.Focus();
             }, "BtnIcon"));
         }
         menu.Items.Add(panel);
@@ -265,8 +263,7 @@ public sealed class ChatView : UserControl, IDisposable {
         foreach (var (emoji, v) in reacts ?? new JsonObject()) {
             int n = JsonExt.I(v, "n");
             bool me = JsonExt.B(v, "me");
-            var key = emoji;
-            row.Children.Add(Ui.Btn(emoji + " " + n, () => _ = React(id, key), me ? "BtnChip" : "BtnChipOff", new Thickness(0, 4, 4, 0)));
+            row.Children.Add(Ui.Btn(emoji + " " + n, () => _ = React(id, emoji), me ? "BtnChip" : "BtnChipOff", new Thickness(0, 4, 4, 0)));
         }
     }
 
@@ -614,9 +611,8 @@ public sealed class ChatView : UserControl, IDisposable {
         var react = new MenuItem { Header = "😀 Réagir" };
         // The reaction menu offers at most the first 12 emojis of the palette.
         foreach (var emoji in _emojis.Take(12)) {
-            var value = emoji;
             var item = new MenuItem { Header = emoji };
-            item.Click += (_, _) => _ = React(JsonExt.L(m, "id"), value);
+            item.Click += (_, _) => _ = React(JsonExt.L(m, "id"), emoji);
             react.Items.Add(item);
         }
         var report = new MenuItem { Header = "⚠\uFE0F Signaler" };

@@ -272,12 +272,11 @@ public sealed class FriendsView : UserControl
         Loaded += (_, _) => _ = Load();
     }
 
-    async Task Act(string a, params (string, string)[] f)
+    async Task Act(string action, params (string, string)[] extra)
     {
         try
         {
-            var args = new[] { ("a", a) }.Concat(f).ToArray();
-            var data = await Social.Post("/sys/friends.php", args);
+            var data = await Social.Post("/sys/friends.php", new[] { ("a", action) }.Concat(extra).ToArray());
             if (JsonExt.S(data, "msg") is { Length: > 0 } m) MessageBox.Show(m, "Amis");
         }
         catch (Exception ex) { MessageBox.Show(Ui.Err(ex), "Amis"); }

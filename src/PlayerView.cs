@@ -428,12 +428,11 @@ public sealed class PlayerView : ContentControl, IDisposable
             var speed = new MenuItem { Header = "Vitesse" };
             foreach (var rate in new double[] { .75, 1, 1.25, 1.5, 2 })
             {
-                var rate2 = rate;
                 var item = new MenuItem
                 {
                     Header = rate == 1 ? "Normale" : "x" + rate.ToString(Ui.Fr), IsCheckable = true, IsChecked = rate == _speed,
                 };
-                item.Click += (_, _) => { _speed = rate2; p.SetRate((float)rate2); };
+                item.Click += (_, _) => { _speed = rate; p.SetRate((float)rate); };
                 speed.Items.Add(item);
             }
             menu.Items.Add(speed);

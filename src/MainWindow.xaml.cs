@@ -89,7 +89,7 @@ public sealed class MainWindow : Window
         // the update button can appear.
         Loaded += async (_, _) =>
         {
-            _ = VideoHost.Ready;                 // chauffe WebView2 pendant le premier réseau
+            _ = VideoHost.Ready;                 // chauffe LibVLC pendant le premier réseau
             await Refresh();
             await Updater.Check();
             BuildNav();
@@ -154,7 +154,7 @@ public sealed class MainWindow : Window
         BuildNav();
         if (Logged)
         {
-            // VideoHost chauffe WebView2 pendant le réseau ; on attend qu'il soit prêt avant d'ouvrir la page Direct.
+            // VideoHost chauffe LibVLC pendant le réseau ; on attend qu'il soit prêt avant d'ouvrir la page Direct.
             Show(Center(Ui.Text("Démarrage…", 18, "Muted")));
             await VideoHost.Ready;
             // Aperçu épuisé SANS sortir de l'appli : on affiche le message et on bloque le menu.

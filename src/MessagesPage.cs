@@ -28,21 +28,21 @@ public sealed class MessagesPage : UserControl, IDisposable
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(320) });
         grid.ColumnDefinitions.Add(new ColumnDefinition());
 
-        var left = new DockPanel { Margin = new Thickness(10, 10, 10, 0) };
+        var compose = new DockPanel { Margin = new Thickness(10, 10, 10, 0) };
         // A leading "@" is dropped, so "@name" and "name" reach the same member.
         var write = Ui.Btn("✉️", () => StartWith(_to.Text.Trim().TrimStart('@')), "Btn", new Thickness(6, 0, 0, 0));
         DockPanel.SetDock(write, Dock.Right);
-        left.Children.Add(write);
-        left.Children.Add(_to);
+        compose.Children.Add(write);
+        compose.Children.Add(_to);
         var friendsBtn = Ui.Btn("👥 Mes amis", () => Pane(new FriendsView(StartWith)), "BtnGhost", new Thickness(10, 8, 10, 0));
-        var head = new DockPanel { Background = Ui.Res("Bg2") };
-        DockPanel.SetDock(left, Dock.Top);
+        var left = new DockPanel { Background = Ui.Res("Bg2") };
+        DockPanel.SetDock(compose, Dock.Top);
         DockPanel.SetDock(friendsBtn, Dock.Top);
-        head.Children.Add(left);
-        head.Children.Add(friendsBtn);
-        head.Children.Add(Ui.Scroll(_convs));
+        left.Children.Add(compose);
+        left.Children.Add(friendsBtn);
+        left.Children.Add(Ui.Scroll(_convs));
         Grid.SetColumn(_right, 1);
-        grid.Children.Add(head);
+        grid.Children.Add(left);
         grid.Children.Add(_right);
         Content = grid;
 

@@ -6,7 +6,7 @@ namespace MideTro;
 /// <summary>Resume position per replay, stored on disk.</summary>
 public static class Resume
 {
-    static readonly string File_ = Path.Combine(Site.DataDir, "reprise.json");
+    static readonly string FilePath = Path.Combine(Site.DataDir, "reprise.json");
     static Dictionary<string, double>? _map;
 
     /// <summary>
@@ -16,7 +16,7 @@ public static class Resume
 
     static Dictionary<string, double> Load()
     {
-        try { return JsonSerializer.Deserialize<Dictionary<string, double>>(File.ReadAllText(File_)) ?? new(); }
+        try { return JsonSerializer.Deserialize<Dictionary<string, double>>(File.ReadAllText(FilePath)) ?? new(); }
         catch { return new(); }
     }
 
@@ -30,6 +30,6 @@ public static class Resume
         Map[vid] = pos;
         // The whole map is rewritten on every Set; a failed write is ignored, so the position
         // survives only in memory.
-        try { File.WriteAllText(File_, JsonSerializer.Serialize(Map)); } catch { }
+        try { File.WriteAllText(FilePath, JsonSerializer.Serialize(Map)); } catch { }
     }
 }

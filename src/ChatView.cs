@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
 
 namespace MideTro;
 
@@ -90,8 +89,7 @@ public sealed class ChatView : UserControl, IDisposable {
             _input.Focus();
         }, "BtnChipOff", new Thickness(0, 0, 6, 0)));
         actions.Children.Add(Ui.Btn("⚡ Hype", () => _ = SendCommand("/hype"), "BtnChipOff", new Thickness(0, 0, 6, 0)));
-        var emojiBtn = Ui.Btn("😀", ShowEmojis, "BtnChipOff");
-        actions.Children.Add(emojiBtn);
+        actions.Children.Add(Ui.Btn("😀", ShowEmojis, "BtnChipOff"));
 
         var bottom = Ui.Stack(_status, _replyBar, actions, rowMsg);
 

@@ -255,12 +255,11 @@ namespace MideTro
 
         static async Task Run()
         {
-            string feed = Feed;
-            string baseUrl = feed.Substring(0, feed.LastIndexOf('/') + 1);
+            string baseUrl = Feed.Substring(0, Feed.LastIndexOf('/') + 1);
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
-                var json = JsonNode.Parse(await http.GetStringAsync(feed));
+                var json = JsonNode.Parse(await http.GetStringAsync(Feed));
                 string version = JsonExt.S(json, "version");
                 string file = JsonExt.S(json, "file");
                 // Lowercased because the computed hash below is compared as lowercase hex.
